@@ -1,0 +1,52 @@
+using System.Linq;
+using R4180LkUpdateWzd.Models;
+using Xunit;
+
+namespace R4180LkUpdateWzd.Tests
+{
+    [Collection("controller")]
+    public class DiscoveryTests
+    {
+        public DiscoveryTests(ControllerFixture aController)
+        {
+        }
+
+        [Fact]
+        public void FindBy_ListsTheControllerWithItsModelAndAddress()
+        {
+            BackGroundThread.FindBy();
+
+            RowMember found = Assert.Single(BackGroundThread.mBackGraundList);
+            Assert.Equal("ATDM-1012", found.ModelNameRow);
+            Assert.Equal("127.0.0.1", found.IpAdrRow);
+        }
+
+        [Fact]
+        public void ListMain_KeepsRowsSeenAgainAndDropsThoseMissingTwice()
+        {
+            var list = new ListMain();
+            Scan(list, "10.0.0.1", "10.0.0.2");
+            list.ObserCollectList[0].ChkNumRow = 1;
+
+            Scan(list, "10.0.0.1");
+            Assert.Equal(new[] { "10.0.0.1", "10.0.0.2" }, list.ObserCollectList.Select(r => r.IpAdrRow));
+            Assert.Equal(1, list.ObserCollectList[0].ChkNumRow);
+
+            Scan(list, "10.0.0.1", "10.0.0.3");
+            Assert.Equal(new[] { "10.0.0.1", "10.0.0.3" }, list.ObserCollectList.Select(r => r.IpAdrRow));
+
+            list.DelDevice("10.0.0.1");
+            Assert.Equal(new[] { "10.0.0.3" }, list.ObserCollectList.Select(r => r.IpAdrRow));
+        }
+
+        private static void Scan(ListMain aList, params string[] aIps)
+        {
+            aList.DellMarkStart();
+            foreach (string ip in aIps)
+            {
+                aList.ChgList("ATDM-1012", ip, 0, "123");
+            }
+            aList.DellMarkEnd();
+        }
+    }
+}
