@@ -5,16 +5,14 @@ using System.Windows.Input;
 namespace Livet.Commands
 {
     /// <summary>
-    /// A command without a parameter; CanExecute asks the optional Func.
+    /// Base of the commands: CanExecute asks the optional Func.
     /// </summary>
-    public class ViewModelCommand : ICommand
+    public abstract class Command : ICommand
     {
-        private readonly Action _execute;
         private readonly Func<bool> _canExecute;
 
-        public ViewModelCommand(Action execute, Func<bool> canExecute = null)
+        protected Command(Func<bool> canExecute)
         {
-            _execute = execute;
             _canExecute = canExecute;
         }
 
@@ -25,10 +23,7 @@ namespace Livet.Commands
             return _canExecute == null || _canExecute();
         }
 
-        public void Execute(object parameter)
-        {
-            _execute();
-        }
+        public abstract void Execute(object parameter);
 
         public void RaiseCanExecuteChanged()
         {
@@ -37,27 +32,38 @@ namespace Livet.Commands
     }
 
     /// <summary>
-    /// A command that hands its parameter to the action.
+    /// A command without a parameter.
     /// </summary>
-    public class ListenerCommand<T> : ICommand
+    public class ViewModelCommand : Command
     {
-        private readonly Action<T> _execute;
-        private readonly Func<bool> _canExecute;
+        private readonly Action _execute;
 
-        public ListenerCommand(Action<T> execute, Func<bool> canExecute = null)
+        public ViewModelCommand(Action execute, Func<bool> canExecute = null)
+            : base(canExecute)
         {
             _execute = execute;
-            _canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
-
-        public bool CanExecute(object parameter)
+        public override void Execute(object parameter)
         {
-            return _canExecute == null || _canExecute();
+            _execute();
+        }
+    }
+
+    /// <summary>
+    /// A command that hands its parameter to the action.
+    /// </summary>
+    public class ListenerCommand<T> : Command
+    {
+        private readonly Action<T> _execute;
+
+        public ListenerCommand(Action<T> execute, Func<bool> canExecute = null)
+            : base(canExecute)
+        {
+            _execute = execute;
         }
 
-        public void Execute(object parameter)
+        public override void Execute(object parameter)
         {
             _execute((T)parameter);
         }
