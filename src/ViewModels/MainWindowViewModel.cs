@@ -1584,7 +1584,9 @@ namespace R4180LkUpdateWzd.ViewModels
         {
             CommonOpenFileDialog cofd = new CommonOpenFileDialog(
                "firmware file");
-            cofd.DefaultDirectory = Path.GetDirectoryName(TargetZipFile);
+            // 既存のパッケージがあればそのフォルダから開く
+            if (File.Exists(TargetZipFile))
+                cofd.DefaultDirectory = Path.GetDirectoryName(Path.GetFullPath(TargetZipFile));
             CommonFileDialogFilter filter = new CommonFileDialogFilter();
             filter.DisplayName = "ATW Archive";
             filter.Extensions.Add("zip");
