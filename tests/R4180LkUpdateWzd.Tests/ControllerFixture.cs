@@ -15,6 +15,7 @@ namespace R4180LkUpdateWzd.Tests
         {
             Controller = new Controller(0, 3);
             Settings.Default.Port = Controller.Port;
+            Settings.Default.ConnectionTimeOut = 5000;
         }
 
         public Controller Controller { get; }
