@@ -125,7 +125,7 @@ namespace R4180LkUpdateWzd.Models
                             continue;
                         }
                         String strURI = upd_sv.PresentationURL.Replace("http://", "");
-                        strURI = strURI.Replace("/", "");
+                        strURI = strURI.Split(new char[] { '/' })[0];
                         string[] strDev = strURI.Split(new char[] { ':' });
                         strURI = strDev[0];
                         memTmp.ModelNameRow = upd_sv.ModelName;

@@ -228,7 +228,7 @@ namespace R4180LkUpdateWzd.Models
             string verstr = CMD.Right(System.IO.Path.GetFileNameWithoutExtension(aPath), 11);
 
             //三桁目はドット
-            if (verstr[3] != '.')
+            if (verstr.Length < 8 || verstr[3] != '.')
             {
                 Log.GetInstance().Out(string.Format("FileNameCheck [{0}]verに「.」なし", aPath), Log.Level.Debug);
                 return false;
@@ -505,8 +505,11 @@ namespace R4180LkUpdateWzd.Models
                     IsConSelectIP = false;
                     return;
                 }
-                Ping PingSnd = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply pngSub = PingSnd.Send(GetInstance().IpAddress);
+                System.Net.NetworkInformation.PingReply pngSub;
+                using (Ping PingSnd = new System.Net.NetworkInformation.Ping())
+                {
+                    pngSub = PingSnd.Send(GetInstance().IpAddress);
+                }
                 if (pngSub.Status == System.Net.NetworkInformation.IPStatus.Success)
                 {
                     if (IsConSelectIP != true)
@@ -523,12 +526,11 @@ namespace R4180LkUpdateWzd.Models
                     }
                     IsConSelectIP = false;
                 }
-                // If Send throws, Dispose is skipped and IsConSelectIP keeps its previous value.
-                PingSnd.Dispose();
             }
             catch (Exception ex)
             {
                 Log.GetInstance().Out(string.Format("PingCheck err[{0}]", ex.Message), Log.Level.Debug);
+                IsConSelectIP = false;
                 return;
             }
         }

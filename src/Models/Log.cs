@@ -175,7 +175,7 @@ namespace R4180LkUpdateWzd.Models {
                     XmlNodeList Prameter = item.ChildNodes; // param要素を取得
                     foreach (XmlNode param in Prameter) {
                         if (param.Name == "KeepDays") {
-                            int.TryParse(param.InnerText, out keepDays);
+                            keepDays = int.TryParse(param.InnerText, out int days) ? days : keepDays;
                             Out(string.Format("LOG: keep Days[{0}]", keepDays), Log.Level.Debug);
                             break;
                         }

@@ -138,6 +138,7 @@ namespace R4180LkUpdateWzd.Models
             form.ShowDialog();
 
             value = textBox.Text;
+            form.Dispose();
             return DialogResult.OK;
         }
     }

@@ -184,8 +184,7 @@ namespace R4180LkUpdateWzd.Models {
             Array.Copy(tmp, RecvBuffer, readsize);
             RecvStr = Encoding.ASCII.GetString(tmp, 0, readsize);
             Log.GetInstance().Out(String.Format("Recv() Renesas responce time [{0}]ms ---\n{1}---", sw.ElapsedMilliseconds, RecvStr), Log.Level.Info);
-            // A NAK at index 0 is not caught here since the test is greater than zero.
-            if (0 < RecvStr.IndexOf("NAK")) {
+            if (0 <= RecvStr.IndexOf("NAK")) {
                 Log.GetInstance().Out(String.Format("negative acknowledge responce"), Log.Level.Error);
                 return false;
             }
@@ -262,7 +261,7 @@ namespace R4180LkUpdateWzd.Models {
                         Array.Copy(tmp, RecvBuffer, readLen);
                         RecvStr += Encoding.ASCII.GetString(tmp, 0, readLen);
                         Log.GetInstance().Out(String.Format("SyncSendRcvCE() Renesas Respons [{0}]ms \n---recv---\n{1}", sw.ElapsedMilliseconds, Encoding.ASCII.GetString(tmp, 0, readLen)), Log.Level.Info);
-                        if (0 < RecvStr.IndexOf("NAK")) {
+                        if (0 <= RecvStr.IndexOf("NAK")) {
                             Log.GetInstance().Out(String.Format("SyncSendRcvCE negative acknowledge!"), Log.Level.Error);
                             return false;
                         }

@@ -217,9 +217,7 @@ namespace R4180LkUpdateWzd.ViewModels
                     return;
                 _ResultColor = value;
                 RaisePropertyChanged("ResultColor");
-                // Writes the colour value into the row's ChkNumRow, not a colour field, so setting
-                // ResultColor also overwrites the stored check state of the row.
-                m_member.ChkNumRow = _ResultColor;
+                m_member.ResultColorRow = _ResultColor;
             }
         }
 
@@ -308,16 +306,15 @@ namespace R4180LkUpdateWzd.ViewModels
                     // package version.
                     Gloval.GetInstance().ZipVerion = CMD.Right(System.IO.Path.GetFileNameWithoutExtension(Gloval.VmInstance.TargetZipFile), 11);
                     int b = Gloval.VmInstance.GetTopologyBefore(m_member.IpAdrRow);
-                    // A device with no connected units is left unchecked: the field is reset
-                    // without raising a change and the method returns before the ZIP checks below
-                    // run.
+                    // A device with no connected units is left unchecked: the row is unchecked
+                    // through this setter, which also clears the global selection.
                     if (0 == b)
                     {
                         Log.GetInstance()
                             .Out(string.Format("ATDM1012[{0}]には1台もRUAが接続されていない",
                                 m_member.IpAdrRow),
                                 Log.Level.Info);
-                        this._ChkNum = 0;
+                        ChkNum = 0;
                         Gloval.VmInstance.FirstRuaCount = 0;
                         return;
                     }

@@ -245,13 +245,11 @@ namespace R4180LkUpdateWzd.ViewModels
                         if ((!string.IsNullOrEmpty(entry.FullName)) && (entry.FullName != "/"))
                         {
                             string path = Path.Combine(Path.GetTempPath(), entry.FullName);
-                            // A bad entry name sets an error but does not return false, so the
-                            // caller gets true with an error set; NextCommand reads HasErrors
-                            // instead of this return value.
                             if (!Gloval.GetInstance().FileNameCheck(entry.FullName, false, false))
                             {
                                 Errors["TargetZipFile"] = new string[] { "zip include file error" };
                                 Log.GetInstance().Out(string.Format("ZipFileNameCheck() ZIP内NG[{0}]", entry.FullName), Log.Level.Error);
+                                return false;
                             }
                             else
                             {
@@ -268,9 +266,8 @@ namespace R4180LkUpdateWzd.ViewModels
                 if (Gloval.GetInstance().IsExistArgZip)
                 {
                     // The .sha256 file must sit next to the zip and hold the lowercase hex SHA-256
-                    // on its own; line breaks are removed before comparing. The lowercase ".zip"
-                    // replace means a ".ZIP" name gives no .sha256 path.
-                    string sum256File = _TargetZipFile.Replace(".zip", ".sha256");
+                    // on its own; line breaks are removed before comparing.
+                    string sum256File = Path.ChangeExtension(_TargetZipFile, ".sha256");
                     if (!File.Exists(sum256File))
                     {
                         Errors["TargetZipFile"] = new string[] { "sha256 file not found" };
@@ -898,6 +895,7 @@ namespace R4180LkUpdateWzd.ViewModels
                                 {
                                     pm.SyncSend("reboot S 0000 00 NC  \r");
                                     Log.GetInstance().Out(string.Format("失敗時のATDMリセット送信"), Log.Level.Debug);
+                                    pm.Close();
                                 }
                                 else
                                 {
@@ -1937,6 +1935,7 @@ namespace R4180LkUpdateWzd.ViewModels
                     if (ruVer.Length == 0)
                     {
                         Log.GetInstance().Out(string.Format("RUA0台又はBL非対応[{0}]", ruVer.Length), Log.Level.Debug);
+                        pm.Close();
                         return 0;
                     }
                     if (10 < ruVer.Length)

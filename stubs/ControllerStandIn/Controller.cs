@@ -42,6 +42,7 @@ namespace ControllerStandIn
                 _command = new TcpListener(IPAddress.Loopback, aPort);
                 _command.Start();
                 Port = ((IPEndPoint)_command.LocalEndpoint).Port;
+                PresentationUrl = string.Format("http://127.0.0.1:{0}/", Port);
 
                 _http = new TcpListener(IPAddress.Loopback, 0);
                 _http.Start();
@@ -64,6 +65,9 @@ namespace ControllerStandIn
 
         /// <summary>The command port actually bound.</summary>
         public int Port { get; private set; }
+
+        /// <summary>The presentation URL that the device description gives.</summary>
+        public string PresentationUrl { get; set; }
 
         internal string DescriptionUrl { get; private set; }
 
@@ -273,7 +277,7 @@ namespace ControllerStandIn
                     + "    <friendlyName>" + ModelName + "</friendlyName>\r\n"
                     + "    <modelName>" + ModelName + "</modelName>\r\n"
                     + "    <UDN>" + _udn + "</UDN>\r\n"
-                    + "    <presentationURL>http://127.0.0.1:" + Port + "/</presentationURL>\r\n"
+                    + "    <presentationURL>" + PresentationUrl + "</presentationURL>\r\n"
                     + "  </device>\r\n"
                     + "</root>\r\n";
             }

@@ -1,4 +1,8 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using R4180LkUpdateWzd.Models;
 using R4180LkUpdateWzd.Properties;
 using Xunit;
@@ -24,6 +28,32 @@ namespace R4180LkUpdateWzd.Tests
 
             Assert.False(port.SyncSend("nosuch O 0001 C1 NC \r"));
             port.Close();
+        }
+
+        [Fact]
+        public void PortModel_TakesANakAtTheStartOfTheReplyAsRefusal()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = peer.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    byte[] nak = Encoding.ASCII.GetBytes("NAK 04\r");
+                    while (0 < stream.Read(new byte[512], 0, 512))
+                    {
+                        stream.Write(nak, 0, nak.Length);
+                    }
+                }
+            });
+            var port = new PortModel();
+            Assert.True(port.Open("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port, Settings.Default.SockTimeOut));
+
+            Assert.False(port.SyncSend(new byte[] { 1, 2, 3 }));
+            Assert.False(port.SyncSendRcvCE("g_peripheral_info O 0000 00 NC C0, \r"));
+            port.Close();
+            peer.Stop();
         }
 
         [Fact]

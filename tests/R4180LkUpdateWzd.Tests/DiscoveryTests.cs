@@ -7,8 +7,11 @@ namespace R4180LkUpdateWzd.Tests
     [Collection("controller")]
     public class DiscoveryTests
     {
+        private readonly ControllerFixture _controller;
+
         public DiscoveryTests(ControllerFixture aController)
         {
+            _controller = aController;
         }
 
         [Fact]
@@ -19,6 +22,18 @@ namespace R4180LkUpdateWzd.Tests
             RowMember found = Assert.Single(BackGroundThread.mBackGraundList);
             Assert.Equal("ATDM-1012", found.ModelNameRow);
             Assert.Equal("127.0.0.1", found.IpAdrRow);
+
+            // A presentation URL with a path and no port
+            _controller.Controller.PresentationUrl = "http://127.0.0.1/setup/index.html";
+            try
+            {
+                BackGroundThread.FindBy();
+                Assert.Equal("127.0.0.1", Assert.Single(BackGroundThread.mBackGraundList).IpAdrRow);
+            }
+            finally
+            {
+                _controller.Controller.PresentationUrl = string.Format("http://127.0.0.1:{0}/", _controller.Controller.Port);
+            }
         }
 
         [Fact]
