@@ -24,6 +24,7 @@ namespace R4180LkUpdateWzd.Tests
             Assert.Equal("127.0.0.1", found.IpAdrRow);
 
             // A presentation URL with a path and no port
+            string url = _controller.Controller.PresentationUrl;
             _controller.Controller.PresentationUrl = "http://127.0.0.1/setup/index.html";
             try
             {
@@ -32,7 +33,7 @@ namespace R4180LkUpdateWzd.Tests
             }
             finally
             {
-                _controller.Controller.PresentationUrl = string.Format("http://127.0.0.1:{0}/", _controller.Controller.Port);
+                _controller.Controller.PresentationUrl = url;
             }
         }
 
