@@ -300,8 +300,6 @@ namespace R4180LkUpdateWzd.ViewModels
                 }
                 else
                 {
-                    string tRuVerZip = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ProductVersion;
-
                     // Keeps the last 11 characters of the ZIP file name without extension as the
                     // package version.
                     Gloval.GetInstance().ZipVerion = CMD.Right(System.IO.Path.GetFileNameWithoutExtension(Gloval.VmInstance.TargetZipFile), 11);

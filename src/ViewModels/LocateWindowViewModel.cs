@@ -336,9 +336,6 @@ namespace R4180LkUpdateWzd.ViewModels
                 DateTime tIni = new DateTime(2018, 1, 1, 1, 0, 0);
                 // LastBackThreadMakeTime earlier than the cutoff time means no background scan has
                 // finished yet, so nothing is merged.
-                var tIniT =
-                    BackGroundThread.LastBackThreadMakeTime -
-                    tIni;
                 if (BackGroundThread.LastBackThreadMakeTime < tIni)
                 {
                     return;

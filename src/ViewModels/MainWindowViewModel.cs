@@ -90,9 +90,7 @@ namespace R4180LkUpdateWzd.ViewModels
                 }
                 if (_PageIndex < 2)
                 {
-                    // ここはZIPには含まないので自分自身のバージョンをとる
-                    string fwver = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
-                    // The title is reset only when showing pages 0 or 1; fwver is not passed on.
+                    // The title is reset only when showing pages 0 or 1.
                     SetTitle(string.Empty);
                 }
             }
@@ -1701,7 +1699,6 @@ namespace R4180LkUpdateWzd.ViewModels
         }
         public int GetTopologyAfter()
         {
-            string ruVersion = string.Empty;
             Log.GetInstance().Out(string.Format("GetTopologyAfter[{0}] Start", Gloval.GetInstance().IpAddress), Log.Level.Info);
             try
             {
@@ -1726,11 +1723,6 @@ namespace R4180LkUpdateWzd.ViewModels
                     pm.Close();
                     return 0;
                 }
-                List<string> list = new List<string>();
-                string aLine = string.Empty;
-                list.Add(pm.RecvStr);
-
-                string prev = pm.RecvStr.Replace("\0", "");
                 string[] aRslt = pm.RecvStr.Split('\r');
                 PeripheralList.GetInstance().afterListRecv.Clear();
 
@@ -1819,13 +1811,11 @@ namespace R4180LkUpdateWzd.ViewModels
                     cmd = string.Format("upsby O {0} C1 NC 0 \r", aTopology);
                     if (!pm.SyncSend(cmd))
                     {
-                        string snd = string.Format("Err {0}", pm.RecvStr);
                         Log.GetInstance().Out(string.Format("upsby[{0}]", aTopology), Log.Level.Error);
                     }
                     cmd = string.Format("btver O {0} C1 NC \r", aTopology);
                     if (!pm.SyncSend(cmd))
                     {
-                        string snd = string.Format("Err{0}", pm.RecvStr);
                         Log.GetInstance().Out(string.Format("btver[{0}]", aTopology), Log.Level.Error);
                     }
                     else{
@@ -1870,7 +1860,6 @@ namespace R4180LkUpdateWzd.ViewModels
         // 転送前にトポロジ情報を取得する
         public int GetTopologyBefore(string aIP)
         {
-            string ruVersion = string.Empty;
             Log.GetInstance().Out(string.Format("GetTopologyBefore [{0}]", aIP), Log.Level.Info);
             try
             {
@@ -1895,7 +1884,6 @@ namespace R4180LkUpdateWzd.ViewModels
                     pm.Close();
                     return 0;
                 }
-                string prev = pm.RecvStr.Replace("\0", "");
                 string[] aRslt = pm.RecvStr.Split('\r');
 
                 PeripheralList.GetInstance().ruaListBeforeRecv.Clear();
