@@ -54,9 +54,7 @@ namespace R4180LkUpdateWzd.Models
             else if (ProcKInd == eProcKind.NORMALUP)
             {
                 tbl.Add(new SeqAction(enumActKind.RESET2, 3));
-                // The budget 2 * 60 + 00 = 120 follows the trailing comment marking it as two
-                // minutes.
-                tbl.Add(new SeqAction(enumActKind.CON2, (int)2 * 60 + 00));//2分
+                tbl.Add(new SeqAction(enumActKind.CON2, 2 * 60));//2分
                 tbl.Add(new SeqAction(enumActKind.GET_MODE3, 3));
             }
             else if (ProcKInd == eProcKind.FP195_SEND)
@@ -70,7 +68,7 @@ namespace R4180LkUpdateWzd.Models
             else if (ProcKInd == eProcKind.ONLYCONECT)
             {
                 // Same 120-count budget as CON2 in NORMALUP.
-                tbl.Add(new SeqAction(enumActKind.CON1, (int)2 * 60 + 00));//2分
+                tbl.Add(new SeqAction(enumActKind.CON1, 2 * 60));//2分
             }
             else if (ProcKInd == eProcKind.RECONECT)
             {

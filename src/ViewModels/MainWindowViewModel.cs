@@ -1632,7 +1632,7 @@ namespace R4180LkUpdateWzd.ViewModels
                 }
             }
             // Placeholder for a part the archive does not contain.
-            return "-----";
+            return Const.VerNone;
         }
 
         public bool isATL()
