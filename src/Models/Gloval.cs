@@ -272,29 +272,29 @@ namespace R4180LkUpdateWzd.Models
 
             // The order of checks decides the result: "FPGA" wins over "495" and "195", and a name
             // that matches nothing gets "mc".
-            string semikana = string.Empty;
+            string twoWord = string.Empty;
             if (0<=FileNameWoEx.IndexOf("FPGA"))//FPGAが入っている場合は次パターン以外は全てFPGA
             {
-                semikana = "fp";
+                twoWord = "fp";
             }
             else if (0 <= FileNameWoEx.IndexOf("495"))//495が入っている場合
             {
-                semikana = "49";
+                twoWord = "49";
             }
             else if (0 <= FileNameWoEx.IndexOf("195"))//195が入っている場合
             {
-                semikana = "19";
+                twoWord = "19";
             }
             else if (0 <= FileNameWoEx.IndexOf("SUB"))//SUBが入っている場合
             {
-                semikana = "sb";
+                twoWord = "sb";
             }
             else //それ以外
             {
-                semikana = "mc";
+                twoWord = "mc";
             }
-            Log.GetInstance().Out(string.Format("GetTwoWord([{0}]) ret[{1}]", FileNameWoEx, semikana), Log.Level.Debug);
-            return semikana;
+            Log.GetInstance().Out(string.Format("GetTwoWord([{0}]) ret[{1}]", FileNameWoEx, twoWord), Log.Level.Debug);
+            return twoWord;
         }
 
         /// <summary>

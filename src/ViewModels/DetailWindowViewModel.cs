@@ -303,10 +303,10 @@ namespace R4180LkUpdateWzd.ViewModels
                     // Keeps the last 11 characters of the ZIP file name without extension as the
                     // package version.
                     Gloval.GetInstance().ZipVerion = CMD.Right(System.IO.Path.GetFileNameWithoutExtension(Gloval.VmInstance.TargetZipFile), 11);
-                    int b = Gloval.VmInstance.GetTopologyBefore(m_member.IpAdrRow);
+                    int ruaCount = Gloval.VmInstance.GetTopologyBefore(m_member.IpAdrRow);
                     // A device with no connected units is left unchecked: the row is unchecked
                     // through this setter, which also clears the global selection.
-                    if (0 == b)
+                    if (0 == ruaCount)
                     {
                         Log.GetInstance()
                             .Out(string.Format("ATDM1012[{0}]には1台もRUAが接続されていない",
@@ -316,7 +316,7 @@ namespace R4180LkUpdateWzd.ViewModels
                         Gloval.VmInstance.FirstRuaCount = 0;
                         return;
                     }
-                    Gloval.VmInstance.FirstRuaCount = b;
+                    Gloval.VmInstance.FirstRuaCount = ruaCount;
 
                     PeripheralList.GetInstance().SortBeforeList();
                 }

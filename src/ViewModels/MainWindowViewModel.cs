@@ -277,12 +277,12 @@ namespace R4180LkUpdateWzd.ViewModels
                         // 計算
                         SHA256 sha256 = SHA256.Create();
                         byte[] hash = sha256.ComputeHash(fs);
-                        string _CalnedHash = BitConverter.ToString(hash).Replace("-", "").ToLower();
+                        string calcHash = BitConverter.ToString(hash).Replace("-", "").ToLower();
 
                         using (StreamReader sr = new StreamReader(sum256File))
                         {
                             string gotHash = sr.ReadToEnd().Replace("\r", "").Replace("\n", "");
-                            if (_CalnedHash != gotHash)
+                            if (calcHash != gotHash)
                             {
                                 Errors["TargetZipFile"] = new string[] { "sha256 does not match" };
                                 return false;
@@ -624,9 +624,9 @@ namespace R4180LkUpdateWzd.ViewModels
                 procList = new ProcList();
                 procList.PropertyChanged += new PropertyChangedEventHandler(FinalStat_PropertyChanged);
                 // 展開と書き換え
-                string path = UnfreezeZip(TargetZipFile, procList);
-                Gloval.GetInstance().ZipVerion = path;
-                if (string.IsNullOrEmpty(path))
+                string zipVersion = UnfreezeZip(TargetZipFile, procList);
+                Gloval.GetInstance().ZipVerion = zipVersion;
+                if (string.IsNullOrEmpty(zipVersion))
                 {
                     TranceClose(false);
                     return;
@@ -1508,8 +1508,8 @@ namespace R4180LkUpdateWzd.ViewModels
                         Log.GetInstance().Out(string.Format("トポロジ再取得開始 Count[{0}]", PeripheralList.GetInstance().ruaListBeforeSorted.Count), Log.Level.Info);
                         Gloval.GetInstance().ZipVerion = CMD.Right(Path.GetFileNameWithoutExtension(Gloval.VmInstance.TargetZipFile), 11);
                         // ここで1012に問い合わせる
-                        int lastTime = GetTopologyBefore(Gloval.GetInstance().IpAddress);
-                        if (lastTime == 0)
+                        int ruaCount = GetTopologyBefore(Gloval.GetInstance().IpAddress);
+                        if (ruaCount == 0)
                         {
                             Log.GetInstance().Out(string.Format("ATDM1012[{0}](FixIP)には現在1台もRUAが接続されていない", Gloval.GetInstance().IpAddress), Log.Level.Info);
                             // Stepping back one page and returning skips Navigate, so the Locate
@@ -1517,18 +1517,18 @@ namespace R4180LkUpdateWzd.ViewModels
                             PageIndex--;
                             return;
                         }
-                        if (Gloval.VmInstance.FirstRuaCount < lastTime)
+                        if (Gloval.VmInstance.FirstRuaCount < ruaCount)
                         {
-                            Log.GetInstance().Out(string.Format("RUA初回接続台数[{0}台]->[{1}台]", Gloval.VmInstance.FirstRuaCount, lastTime), Log.Level.Info);
+                            Log.GetInstance().Out(string.Format("RUA初回接続台数[{0}台]->[{1}台]", Gloval.VmInstance.FirstRuaCount, ruaCount), Log.Level.Info);
                             // This assignment does not take effect once a count is stored, because
                             // the setter keeps the first value; it only logs the change.
-                            Gloval.VmInstance.FirstRuaCount = lastTime;
+                            Gloval.VmInstance.FirstRuaCount = ruaCount;
                             PageIndex--;
                             return;
                         }
-                        else if (Gloval.VmInstance.FirstRuaCount != lastTime)
+                        else if (Gloval.VmInstance.FirstRuaCount != ruaCount)
                         {
-                            Log.GetInstance().Out(string.Format("RUA接続台数[{0}台]!=[{1}台](リトライ)", Gloval.VmInstance.FirstRuaCount, lastTime), Log.Level.Info);
+                            Log.GetInstance().Out(string.Format("RUA接続台数[{0}台]!=[{1}台](リトライ)", Gloval.VmInstance.FirstRuaCount, ruaCount), Log.Level.Info);
                             PageIndex--;
                             return;
                         }
@@ -1681,13 +1681,13 @@ namespace R4180LkUpdateWzd.ViewModels
         {
             LastMsg = "cheking...";
             NextMsg = "";
-            int lastTime = GetTopologyAfter();
+            int ruaCount = GetTopologyAfter();
             // A different unit count before and after the transfer fails the check, whatever the
             // versions show.
-            if (lastTime != FirstRuaCount)
+            if (ruaCount != FirstRuaCount)
             {
                 LastMsg = "Firmware update failed";
-                Log.GetInstance().Out(string.Format("開始時と終了時でRUAの接続台数が違う[{0}台]->[{1}台]", FirstRuaCount,lastTime), Log.Level.Error);
+                Log.GetInstance().Out(string.Format("開始時と終了時でRUAの接続台数が違う[{0}台]->[{1}台]", FirstRuaCount,ruaCount), Log.Level.Error);
             }else if(PeripheralList.GetInstance().CheckListVer())
             {
                 LastMsg = "Update was successfully completed";
@@ -1825,17 +1825,17 @@ namespace R4180LkUpdateWzd.ViewModels
                         // revision; a revision of 8 or more passes, anything lower or non-numeric
                         // is reported as older and returns an empty array.
                         string tmpVer = tmp[1].Substring(tmp[1].Length-2,2);
-                        bool revErr = false;
-                        int verVerSion = -1;
-                        if (int.TryParse(tmpVer, out verVerSion))
+                        bool isNewRevision = false;
+                        int revision = -1;
+                        if (int.TryParse(tmpVer, out revision))
                         {
                             //(L4.05.006)
-                            if (8 <= verVerSion)
+                            if (8 <= revision)
                             {
-                                revErr = true;
+                                isNewRevision = true;
                             }
                         }
-                        if (!revErr)
+                        if (!isNewRevision)
                         {
                             Gloval.GetInstance().MsgModalErr(string.Format("[{0}({1})] is an older version", tmp[1], aTopology));
                             pm.Close();
@@ -1894,32 +1894,30 @@ namespace R4180LkUpdateWzd.ViewModels
                 foreach (string line in aRslt)
                 {
                     if (line.Length < 2) continue;//最後の「\r」対策
-                    // Here the names are swapped compared with GetTopologyAfter: "space" holds the
-                    // comma split and "comma" the space split; the test is the same.
-                    string[] space = line.Split(',');//戻りを「,」で分割
-                    string[] comma = space[0].Split(' ');//前文字をスペースで分割
-                    if (space.Length < 5) continue;
+                    string[] comma = line.Split(',');//戻りを「,」で分割
+                    string[] space = comma[0].Split(' ');//前文字をスペースで分割
                     if (comma.Length < 5) continue;
+                    if (space.Length < 5) continue;
                     
-                    if ((space[4] == "0") || (comma[4] != "C0"))
+                    if ((comma[4] == "0") || (space[4] != "C0"))
                     {
                         Log.GetInstance().Out(string.Format("非接続：[{0}]", line), Log.Level.Debug);
                         continue;
                     }
                     Log.GetInstance().Out(string.Format("接続：[{0}]", line), Log.Level.Debug);
-                    Log.GetInstance().Out(string.Format("トポロジ番号：[{0}]", space[5]), Log.Level.Debug);
-                    Log.GetInstance().Out(string.Format("MAC：[{0}]", space[6]), Log.Level.Debug);
-                    Log.GetInstance().Out(string.Format("バージョン：[{0}]", space[3]), Log.Level.Debug);
-                    Log.GetInstance().Out(string.Format("SerialNo：[{0}]", space[1]), Log.Level.Debug);
+                    Log.GetInstance().Out(string.Format("トポロジ番号：[{0}]", comma[5]), Log.Level.Debug);
+                    Log.GetInstance().Out(string.Format("MAC：[{0}]", comma[6]), Log.Level.Debug);
+                    Log.GetInstance().Out(string.Format("バージョン：[{0}]", comma[3]), Log.Level.Debug);
+                    Log.GetInstance().Out(string.Format("SerialNo：[{0}]", comma[1]), Log.Level.Debug);
                     PeripheralList.GetInstance().ruaListBeforeRecv.Add(new PeripheralRow(
-                        space[5],
-                        space[6],
-                        space[3],
-                        space[1]));
+                        comma[5],
+                        comma[6],
+                        comma[3],
+                        comma[1]));
 
                     // Each connected unit is queried for its versions while the list is being
                     // built, so one unit with an old boot loader aborts the count for all of them.
-                    string[] ruVer = GetRuVer(space[5]);
+                    string[] ruVer = GetRuVer(comma[5]);
                     if (ruVer.Length == 0)
                     {
                         Log.GetInstance().Out(string.Format("RUA0台又はBL非対応[{0}]", ruVer.Length), Log.Level.Debug);
@@ -1929,7 +1927,7 @@ namespace R4180LkUpdateWzd.ViewModels
                     if (10 < ruVer.Length)
                     {
                         PeripheralList.GetInstance().AddVer(
-                            space[5],
+                            comma[5],
                             ruVer[1],
                             ruVer[3],
                             ruVer[5],
