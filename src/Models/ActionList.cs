@@ -10,7 +10,7 @@ namespace R4180LkUpdateWzd.Models
     public class ActionList
     {
         // ActionのTimeout値及びリトライ回数をセットする
-        private eProcKind m_ProcKInd;
+        private eProcKind m_ProcKind;
         /// <summary>
         /// Steps run in the order they are added; the first IDEL entry is always the next one
         /// handed out by GetReadyAct.
@@ -22,93 +22,93 @@ namespace R4180LkUpdateWzd.Models
         /// Each process kind gets a fixed step list. The number passed to SeqAction is the retry
         /// budget that SetNg counts down.
         /// </summary>
-        public ActionList(eProcKind ProcKInd)
+        public ActionList(eProcKind ProcKind)
         {
             // The list is always empty at this point; each new instance builds its list from
             // scratch.
             tbl.Clear();
-            if (ProcKInd == eProcKind.BOOTLODER)
+            if (ProcKind == eProcKind.BOOTLODER)
             {
                 tbl.Add(new SeqAction(enumActKind.CON1, 10));
             }
-            else if (ProcKInd == eProcKind.MCU_SEND)
+            else if (ProcKind == eProcKind.MCU_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.SLAVE_SEND)
+            else if (ProcKind == eProcKind.SLAVE_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.SL_TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.TX_SEND)
+            else if (ProcKind == eProcKind.TX_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.PP_TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.FPGA_SEND)
+            else if (ProcKind == eProcKind.FPGA_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.SUB_SEND)
+            else if (ProcKind == eProcKind.SUB_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.NORMALUP)
+            else if (ProcKind == eProcKind.NORMALUP)
             {
                 tbl.Add(new SeqAction(enumActKind.RESET2, 3));
                 tbl.Add(new SeqAction(enumActKind.CON2, 2 * 60));//2分
                 tbl.Add(new SeqAction(enumActKind.GET_MODE3, 3));
             }
-            else if (ProcKInd == eProcKind.FP195_SEND)
+            else if (ProcKind == eProcKind.FP195_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.FP495_SEND)
+            else if (ProcKind == eProcKind.FP495_SEND)
             {
                 tbl.Add(new SeqAction(enumActKind.TRANCE, 1));
             }
-            else if (ProcKInd == eProcKind.ONLYCONECT)
+            else if (ProcKind == eProcKind.ONLYCONECT)
             {
                 // Same 120-count budget as CON2 in NORMALUP.
                 tbl.Add(new SeqAction(enumActKind.CON1, 2 * 60));//2分
             }
-            else if (ProcKInd == eProcKind.RECONECT)
+            else if (ProcKind == eProcKind.RECONECT)
             {
                 tbl.Add(new SeqAction(enumActKind.WAIT_TOPOLOGY, 3));
                 tbl.Add(new SeqAction(enumActKind.GET_MODE3, 3));
             }
-            else if (ProcKInd == eProcKind.DISCON)
+            else if (ProcKind == eProcKind.DISCON)
             {
                 tbl.Add(new SeqAction(enumActKind.DISCON, 1));
             }
-            else if (ProcKInd == eProcKind.ZIPVER)
+            else if (ProcKind == eProcKind.ZIPVER)
             {
                 tbl.Add(new SeqAction(enumActKind.ZIPVER, 3));
             }
-            else if (ProcKInd == eProcKind.NVS_DEF)
+            else if (ProcKind == eProcKind.NVS_DEF)
             {
                 tbl.Add(new SeqAction(enumActKind.NVS_DEF, 1));
             }
-            else if (ProcKInd == eProcKind.CHG_RUA)
+            else if (ProcKind == eProcKind.CHG_RUA)
             {
                 tbl.Add(new SeqAction(enumActKind.CHG_RUA, 1));
             }
-            else if (ProcKInd == eProcKind.FINALRESET)
+            else if (ProcKind == eProcKind.FINALRESET)
             {
                 tbl.Add(new SeqAction(enumActKind.FINALRESET, 1));
             }
-            else if (ProcKInd == eProcKind.STANDBY)
+            else if (ProcKind == eProcKind.STANDBY)
             {
                 tbl.Add(new SeqAction(enumActKind.STANDBY, 1));
             }
-            else if (ProcKInd == eProcKind.FINALVER)
+            else if (ProcKind == eProcKind.FINALVER)
             {
                 // Budget of 20, matching the trailing comment that marks it as 20 seconds.
                 tbl.Add(new SeqAction(enumActKind.FINALVER, 20));//20秒
             }
-            else if (ProcKInd == eProcKind.DEVICEWAIT)
+            else if (ProcKind == eProcKind.DEVICEWAIT)
             {
                 tbl.Add(new SeqAction(enumActKind.DEVICEWAIT, 1));
             }
-            else if (ProcKInd == eProcKind.ATDMRESET)
+            else if (ProcKind == eProcKind.ATDMRESET)
             {
                 tbl.Add(new SeqAction(enumActKind.ATDMRESET, 3));
             }
@@ -116,12 +116,12 @@ namespace R4180LkUpdateWzd.Models
             {
                 // An unknown kind leaves the list empty. GetReadyAct then returns FNISH at once,
                 // and GetActListStat fails on tbl[0].
-                Log.GetInstance().Out(string.Format("ActionList kindERR[{0}]", ProcKInd), Log.Level.Error);
+                Log.GetInstance().Out(string.Format("ActionList kindERR[{0}]", ProcKind), Log.Level.Error);
             }
             m_ActLog = false;
-            m_ProcKInd = ProcKInd;
+            m_ProcKind = ProcKind;
 
-            Log.GetInstance().Out(string.Format("ActionList生成[{0}] Count[{1}]", ProcKInd, tbl.Count), Log.Level.Info);
+            Log.GetInstance().Out(string.Format("ActionList生成[{0}] Count[{1}]", ProcKind, tbl.Count), Log.Level.Info);
         }
 
         /// <summary>
@@ -141,11 +141,11 @@ namespace R4180LkUpdateWzd.Models
                 }
                 else if (tmp.stat == eStat.IDEL)//Idelをはさんで、実行中となるので、IDELは次に処理されるべきアイテム。
                 {
-                    Log.GetInstance().Out(string.Format("ActionReady[{0}] [{1}]", tmp.act_kind,m_ProcKInd), Log.Level.Info);
+                    Log.GetInstance().Out(string.Format("ActionReady[{0}] [{1}]", tmp.act_kind,m_ProcKind), Log.Level.Info);
                     return tmp.act_kind;
                 }
             }
-            Log.GetInstance().Out(string.Format("ActionFin[{0}]", m_ProcKInd), Log.Level.Info);
+            Log.GetInstance().Out(string.Format("ActionFin[{0}]", m_ProcKind), Log.Level.Info);
             // This is reached when every step is OK_DONE or NG_DONE, so a failed list also reports
             // FNISH here.
             return enumActKind.FNISH;

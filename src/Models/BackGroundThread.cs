@@ -15,7 +15,7 @@ namespace R4180LkUpdateWzd.Models
         /// <summary>
         /// バックグラウンドで最後に取得した情報
         /// </summary>
-        public static List<RowMember> mBackGraundList = new List<RowMember>();
+        public static List<RowMember> mBackGroundList = new List<RowMember>();
 
         /// <summary>
         /// 検索周期カウンタ
@@ -112,7 +112,7 @@ namespace R4180LkUpdateWzd.Models
                 UPNPLib.UPnPDevices upd = upf.FindByType("urn:schemas-upnp-org:device:ATCUDevice:1", 0);
                 // The list is cleared only after the UPnP search returns, so a search that throws
                 // leaves the previous results in place.
-                mBackGraundList.Clear();
+                mBackGroundList.Clear();
                 foreach (UPNPLib.UPnPDevice upd_sv in upd)
                 {
                     RowMember memTmp = new RowMember(null);
@@ -133,7 +133,7 @@ namespace R4180LkUpdateWzd.Models
                         memTmp.BandCodeRow = "123";
                         memTmp.ChkNumRow = 0;
                         memTmp.DelCounter = 0;
-                        mBackGraundList.Add(memTmp);
+                        mBackGroundList.Add(memTmp);
                         LastBackThreadMakeTime = DateTime.Now;
                     }
                 }

@@ -193,7 +193,7 @@ namespace R4180LkUpdateWzd.Models
         /// 引数のローカルPCパスのファイルをチェックし、問題なければtrue
         /// NULL許容、存在チェックの有無を、引数で調整できる
         /// </summary>
-        public bool FileNameCheck(string aPath, bool IsNullOK = false, bool chkExsit = true)
+        public bool FileNameCheck(string aPath, bool IsNullOK = false, bool chkExist = true)
         {
             // With IsNullOK set, null or empty input passes immediately and none of the format
             // checks run.
@@ -207,7 +207,7 @@ namespace R4180LkUpdateWzd.Models
                 else
                 return true;
             }
-            if (chkExsit == true)
+            if (chkExist == true)
             {
                 if (System.IO.File.Exists(aPath) == false)
                 {

@@ -172,8 +172,8 @@ namespace R4180LkUpdateWzd.Models {
                 XmlElement confDoc = (XmlElement)System.Configuration.ConfigurationManager.GetSection("log4net");
                 XmlNodeList appenders = confDoc.SelectNodes("appender");
                 foreach (XmlNode item in appenders) {
-                    XmlNodeList Prameter = item.ChildNodes; // param要素を取得
-                    foreach (XmlNode param in Prameter) {
+                    XmlNodeList Parameter = item.ChildNodes; // param要素を取得
+                    foreach (XmlNode param in Parameter) {
                         if (param.Name == "KeepDays") {
                             keepDays = int.TryParse(param.InnerText, out int days) ? days : keepDays;
                             Out(string.Format("LOG: keep Days[{0}]", keepDays), Log.Level.Debug);
@@ -187,8 +187,8 @@ namespace R4180LkUpdateWzd.Models {
                 }
                 // ログリポジトリを取得, ログ出力を取得
                 ILoggerRepository[] rep = LogManager.GetAllRepositories();
-                foreach (ILoggerRepository Repogitory in rep) {
-                    foreach (IAppender repApp in Repogitory.GetAppenders()) {
+                foreach (ILoggerRepository Repository in rep) {
+                    foreach (IAppender repApp in Repository.GetAppenders()) {
                         FileAppender fApp = repApp as FileAppender;
                         if (fApp != null) {
                             // The first FileAppender found sets the file that ErrSnap copies and

@@ -339,7 +339,7 @@ namespace R4180LkUpdateWzd.Models
                 Log.GetInstance().Out(str, Log.Level.Debug);
             }
         }
-        public void LoggintCount()
+        public void LoggingCount()
         {
             Log.GetInstance().Out($" ruaListBeforeBind[{ruaListBeforeBind.Count}]個 ruaListBeforeSorted[{ruaListBeforeSorted.Count}]個 afterListSorted[{afterListSorted.Count}]個", Log.Level.Debug);
 
@@ -404,16 +404,16 @@ namespace R4180LkUpdateWzd.Models
 
                     using (var archive = ZipFile.OpenRead(aZip))
                     {
-                        foreach (var entory in archive.Entries)
+                        foreach (var entry in archive.Entries)
                         {
-                            if (string.IsNullOrEmpty(entory.Name) == false)
+                            if (string.IsNullOrEmpty(entry.Name) == false)
                             {
                                 // Only the entry name is used, so files from different folders in
                                 // the archive land flat in the temp folder, and a later one
                                 // overwrites an earlier one with the same name.
-                                var path = Path.Combine(Path.GetTempPath(), entory.Name);
+                                var path = Path.Combine(Path.GetTempPath(), entry.Name);
 
-                                entory.ExtractToFile(path, overwrite: true);
+                                entry.ExtractToFile(path, overwrite: true);
                                 // Matched against the full temp path, in this order. A name
                                 // containing both "MCU" and "FPGA" counts as MCU only.
                                 if (0 <= path.IndexOf("MCU"))
@@ -435,7 +435,7 @@ namespace R4180LkUpdateWzd.Models
 
 
 
-                                Log.GetInstance().Out($"ZipCheck[{path}] [{entory.Length}]Byte", Log.Level.Info);
+                                Log.GetInstance().Out($"ZipCheck[{path}] [{entry.Length}]Byte", Log.Level.Info);
                             }
                         }
                     }
@@ -479,7 +479,7 @@ namespace R4180LkUpdateWzd.Models
                     {
                         // All flags are reset first so results from an earlier package cannot
                         // carry over. ZipVer is always marked for update.
-                        p.IsUpateClear();
+                        p.IsUpdateClear();
                         p.IsUpdateZipVer = true;
 
                         if (!string.IsNullOrEmpty(localMcuAdd) && !isSameMcu[idx])

@@ -85,7 +85,7 @@ namespace R4180LkUpdateWzd.Models
         /// <summary>
         /// Clears every update flag, so a new package check starts from nothing flagged.
         /// </summary>
-        public void IsUpateClear()
+        public void IsUpdateClear()
         {
             IsUpdateZipVer = false;
             IsUpdateMcuVer = false;

@@ -42,7 +42,7 @@ namespace R4180LkUpdateWzd.Models {
         }
 
         private bool _isSendLog;
-        public bool isEbnableSendLog {
+        public bool isEnableSendLog {
             get {
                 return this._isSendLog;
             }
@@ -110,7 +110,7 @@ namespace R4180LkUpdateWzd.Models {
                 NetStream.ReadTimeout = aTimeOut;
                 NetStream.WriteTimeout = aTimeOut;
                 isCon = true;
-                isEbnableSendLog = Settings.Default.DtlLog;
+                isEnableSendLog = Settings.Default.DtlLog;
             }
             catch (Exception e) {
                 Close();
@@ -139,7 +139,7 @@ namespace R4180LkUpdateWzd.Models {
             // has no path that returns false.
             NetStream.Write(buffer, offset, size);
             var str = Encoding.ASCII.GetString(buffer, offset, Math.Min(5, size));
-            if (this.isEbnableSendLog) {
+            if (this.isEnableSendLog) {
                 Log.GetInstance().Out(String.Format("Send()len[{0}] [{1}]ms [{2}]", size, sw.ElapsedMilliseconds, str), Log.Level.Info);
                 Log.GetInstance().Out(String.Format("sned:{0}", Util.ToHexString(buffer, size) ), Log.Level.Info);
             }

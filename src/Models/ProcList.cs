@@ -76,7 +76,7 @@ namespace R4180LkUpdateWzd.Models
         /// <summary>
         /// 1秒遅れカウンタ
         /// </summary>
-        private int DmyConut;
+        private int DmyCount;
 
         /// <summary>
         /// ProcListのリストを気持ちのタイミングでチェック　タイマーから呼出される
@@ -132,7 +132,7 @@ namespace R4180LkUpdateWzd.Models
                 //過去RUNNING終了設定有のバグあり153/187
                 if (GetProcState() == eStat.OK_DONE || GetProcState() == eStat.NG_DONE)
                 {
-                    DmyConut++;
+                    DmyCount++;
                     Log.GetInstance().Out(string.Format("FinalSta[{0}]",GetProcState()), Log.Level.Debug);
                     FinalStat = GetProcState();
                 }
@@ -517,7 +517,7 @@ namespace R4180LkUpdateWzd.Models
                         var entry = PeripheralList.GetInstance().ruaListBeforeSorted[cIdx];
 
                         //SubMainメイン送信プリセット
-                        entry.IsUpateClear();
+                        entry.IsUpdateClear();
 
                         //Zipは常時書くので先に立てた
                         entry.IsUpdateZipVer = true;

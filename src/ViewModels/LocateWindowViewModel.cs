@@ -396,7 +396,7 @@ namespace R4180LkUpdateWzd.ViewModels
                 {
                     ModelList.DellMarkStart();
                     //新しい接続先が見つからないものは削除処理のマーキング
-                    foreach (RowMember mem in BackGroundThread.mBackGraundList)
+                    foreach (RowMember mem in BackGroundThread.mBackGroundList)
                     {
                         // Every device found in the background scan is updated or added; rows not
                         // touched between DellMarkStart and DellMarkEnd are treated as removed.

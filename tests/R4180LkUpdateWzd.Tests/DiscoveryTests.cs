@@ -19,7 +19,7 @@ namespace R4180LkUpdateWzd.Tests
         {
             BackGroundThread.FindBy();
 
-            RowMember found = Assert.Single(BackGroundThread.mBackGraundList);
+            RowMember found = Assert.Single(BackGroundThread.mBackGroundList);
             Assert.Equal("ATDM-1012", found.ModelNameRow);
             Assert.Equal("127.0.0.1", found.IpAdrRow);
 
@@ -29,7 +29,7 @@ namespace R4180LkUpdateWzd.Tests
             try
             {
                 BackGroundThread.FindBy();
-                Assert.Equal("127.0.0.1", Assert.Single(BackGroundThread.mBackGraundList).IpAdrRow);
+                Assert.Equal("127.0.0.1", Assert.Single(BackGroundThread.mBackGroundList).IpAdrRow);
             }
             finally
             {
