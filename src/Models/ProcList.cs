@@ -129,7 +129,7 @@ namespace R4180LkUpdateWzd.Models
                 }
 
                 //プロセス全てが終了状態確認 
-                //過去RUNNING終了設定有のバグあり153/187
+                //過去RUNNING終了設定有のバグあり
                 if (GetProcState() == eStat.OK_DONE || GetProcState() == eStat.NG_DONE)
                 {
                     DmyCount++;
@@ -337,7 +337,7 @@ namespace R4180LkUpdateWzd.Models
             //全検索
             foreach (ProcItem item in procList)
             {
-                //プロセス種別見て判定 MCUいつの間にか消えてた 191/301
+                //プロセス種別見て判定 MCUいつの間にか消えてた
                 if (item.proc_kind == eProcKind.FPGA_SEND
                     || item.proc_kind == eProcKind.SUB_SEND
                     || item.proc_kind == eProcKind.FP195_SEND
@@ -555,7 +555,7 @@ namespace R4180LkUpdateWzd.Models
                             cnt++;//書き換えありカウンタ 最後にReset打つ
                         }
 
-                        //NVS_DEF実行可否項目追加 200/301 128
+                        //NVS_DEF実行可否項目追加
                         if (Properties.Settings.Default.IsNvsDefault)
                         {
                             Log.GetInstance().Out(string.Format("NVS default は実行予定({0})", Properties.Settings.Default.IsNvsDefault), Log.Level.Info);
@@ -576,12 +576,12 @@ namespace R4180LkUpdateWzd.Models
                     //R4180書き換え発生時にはReset
                     if (0 < cnt)
                     {//いずれかの対象ファイルが範囲内に存在
-                     //Rst処理機能独立の為文言変更 174/217
+                     //Rst処理機能独立の為文言変更
                         procList.Add(new ProcItem(eProcKind.FINALRESET, string.Empty, tcpControl));
                         procList.Add(new ProcItem(eProcKind.RECONECT, string.Empty, tcpControl));
                     }
 
-                    //一つRenewのタイミングでMain側のみのチェックに変更 87/278
+                    //一つRenewのタイミングでMain側のみのチェックに変更
                     procList.Add(new ProcItem(eProcKind.FINALVER, string.Empty, tcpControl));
                     procList.Add(new ProcItem(eProcKind.ATDMRESET, string.Empty, tcpControl));
                 }
